@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -10,6 +11,12 @@ public class CelesteModModule : EverestModule
 {
     public static CelesteModModule Instance { get; private set; }
 
+    public override Type SettingsType => typeof(CelesteModModuleSettings);
+    public static CelesteModModuleSettings Settings => (CelesteModModuleSettings)Instance._Settings;
+
+    public override Type SessionType => typeof(CelesteModModuleSession);
+    public override Type SaveDataType => typeof(CelesteModModuleSaveData);
+
 
     public CelesteModModule()
     {
@@ -18,10 +25,20 @@ public class CelesteModModule : EverestModule
 
     public override void Load()
     {
+        Everest.Events.Level.OnLoadLevel += OnLoadLevel;
     }
 
 
     public override void Unload()
     {
+        Everest.Events.Level.OnLoadLevel -= OnLoadLevel;
+    }
+
+    private static void OnLoadLevel(Level level, Player.IntroTypes playerIntro, bool isFromLoader)
+    {
+        if (isFromLoader)
+        {
+            level.Add(new PlayerNameTagEntity());
+        }
     }
 }
