@@ -377,11 +377,9 @@ public class PlayerNameTagEntity : Entity
             return fallback;
         }
 
-        // Clamping to at least 2 keeps the blend between two stops even with one listed colour,
-        // and capping at the list size keeps indices in range. Only a list of exactly one colour
-        // hits the lower bound of 2 above its upper bound, so this relies on how Math.Clamp
-        // handles that case.
-        colorCount = Math.Clamp(colorCount, 2, Math.Min(10, gradientColors.Count));
+        // At least 2 keeps the blend between two stops, and capping at the list size keeps
+        // indices in range; a list of exactly one colour gives 1, which draws that colour.
+        colorCount = Math.Min(Math.Max(colorCount, 2), Math.Min(10, gradientColors.Count));
         progress = Math.Clamp(progress, 0f, 1f);
         float scaled = progress * (colorCount - 1);
         // The phase runs from 0 to 1, so one full cycle shifts the ramp by every stop and wraps
