@@ -61,8 +61,6 @@ namespace Monocle
             components.Add(component);
         }
 
-        public T Get<T>() where T : Component => components.OfType<T>().FirstOrDefault();
-
         public T SceneAs<T>() where T : Scene => Scene as T;
 
         public void RemoveSelf() => Scene?.Remove(this);
@@ -154,12 +152,10 @@ namespace Monocle
     {
         internal VirtualTexture(string name, int width, int height, Color color)
         {
-            Name = name;
             Width = width;
             Height = height;
         }
 
-        public string Name { get; }
         public int Width { get; }
         public int Height { get; }
         public Texture2D Texture_Safe { get; set; }
@@ -246,7 +242,7 @@ namespace Monocle
 
     public class ParticleType
     {
-        public enum FadeModes { None, Linear, Late }
+        public enum FadeModes { Late }
 
         public Color Color;
         public float Size;
@@ -286,10 +282,10 @@ namespace Monocle
 
     public class Sprite : Component
     {
-        public Sprite(string frame) => Frame = frame;
+        private readonly string frame;
 
-        public string Frame { get; }
+        public Sprite(string frame) => this.frame = frame;
 
-        public override void Render() => Draw.Recorded.Add($"sprite {Frame} at {Entity.Position} {Color.White}");
+        public override void Render() => Draw.Recorded.Add($"sprite {frame} at {Entity.Position} {Color.White}");
     }
 }

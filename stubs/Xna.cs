@@ -17,7 +17,6 @@ namespace Microsoft.Xna.Framework
             Y = y;
         }
 
-        public static Vector2 Zero => new(0f, 0f);
         public static Vector2 One => new(1f, 1f);
         public static Vector2 UnitY => new(0f, 1f);
 

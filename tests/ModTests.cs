@@ -6,7 +6,6 @@ using Celeste.Mod.CelesteMod.Entities;
 using Celeste.Mod.CelesteMod.Triggers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Monocle;
 using TeldaLin;
 using Xunit;
 
@@ -40,7 +39,7 @@ public class ModTests
 
         SampleEntity entity = Assert.Single(game.Level.Entities.OfType<SampleEntity>());
         Assert.Equal(new Vector2(420f, 292f), entity.Position);
-        Assert.Equal("objects/CelesteMod/sampleEntity/idle00", entity.Get<Sprite>().Frame);
+        Assert.Contains("sprite objects/CelesteMod/sampleEntity/idle00 at (420, 292) #FFFFFFFF", game.Render());
         Assert.Equal(new Rectangle(412, 284, 16, 16), entity.Collider.Bounds);
         SampleActor actor = Assert.Single(game.Level.Entities.OfType<SampleActor>());
         Assert.Equal(new Vector2(460f, 300f), actor.Position);

@@ -172,7 +172,7 @@ public class NameTagTests
         IDDisplayTextOption option = Assert.IsType<IDDisplayTextOption>(Assert.Single(menu.Items));
 
         Draw.Recorded.Clear();
-        menu.Render(Vector2.Zero);
+        menu.Render(new Vector2(0f, 0f));
         Assert.Equal("text \"Display Name: \" [Renogare] outlined (2, 2) #000000FF at (0, 0) scale (1, 1) #FFFF00FF", Draw.Recorded[0]);
         Assert.Equal("text \"A\" [Noto Sans CJK SC Medium] outlined (2, 2) #000000FF at (390, -5) scale (1, 1) #FFFF00FF", Draw.Recorded[1]);
 
