@@ -9,8 +9,9 @@ internal static class IDDisplayAvatar {
     private static string? loadedPath;
 
     /// <summary>
-    /// The current frame of IDDisplay/avatar.gif in the game's folder, loaded on first use. A
-    /// missing or broken file is logged and gives null; a later call tries again.
+    /// The current frame of IDDisplay/avatar.gif in the game's folder, loaded on first use and
+    /// again when that folder changes. A missing or broken file is logged and gives null; a later
+    /// call tries again.
     /// </summary>
     public static MTexture? EnsureLoaded() {
         string path = Path.Combine(Everest.PathGame, "IDDisplay", "avatar.gif");
