@@ -183,8 +183,9 @@ namespace Celeste
             Item selected = Items.FirstOrDefault(item => item.Selectable);
             foreach (Item item in Items)
             {
-                item.Render(position + new Vector2(0f, item.Height() / 2f), item == selected);
-                position.Y += item.Height();
+                float height = item.Height();
+                item.Render(position + new Vector2(0f, height / 2f), item == selected);
+                position.Y += height;
             }
         }
 

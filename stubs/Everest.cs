@@ -50,7 +50,7 @@ namespace Celeste.Mod
             if (SettingsType == null)
                 return;
             object settings = File.Exists(SettingsPath)
-                ? new DeserializerBuilder().IgnoreUnmatchedProperties().Build().Deserialize(File.ReadAllText(SettingsPath), SettingsType)
+                ? Everest.Yaml.Deserialize(File.ReadAllText(SettingsPath), SettingsType)
                 : null;
             _Settings = (EverestModuleSettings)(settings ?? Activator.CreateInstance(SettingsType));
         }
@@ -97,6 +97,7 @@ namespace Celeste.Mod
         public static string PathGame = Directory.GetCurrentDirectory();
         public static readonly List<EverestModule> Modules = new();
         internal static readonly Dictionary<string, Func<EntityData, Vector2, Entity>> CustomEntities = new();
+        internal static readonly IDeserializer Yaml = new DeserializerBuilder().IgnoreUnmatchedProperties().Build();
 
         public static class Events
         {
@@ -117,7 +118,7 @@ namespace Celeste.Mod
             public static void LoadMod(Assembly assembly, string contentFolder)
             {
                 string yaml = File.ReadAllText(Path.Combine(contentFolder, "everest.yaml"));
-                string name = new DeserializerBuilder().IgnoreUnmatchedProperties().Build().Deserialize<List<ModMetadata>>(yaml)[0].Name;
+                string name = Yaml.Deserialize<List<ModMetadata>>(yaml)[0].Name;
                 GFX.SpriteBank = new SpriteBank(Path.Combine(contentFolder, "Graphics", "Sprites.xml"));
 
                 foreach (Type type in assembly.GetTypes())
