@@ -17,11 +17,14 @@ public class TeldaLinTests
     public void SonarRingHighlightsEachTargetRedOnceItReachesIt()
     {
         Game game = new();
+        // Beyond the ring's 220 pixels: its highlight goes with the ring, unlit.
+        game.Level.Add(new Monocle.Entity(new Vector2(900f, 300f)) { Collider = new Monocle.Hitbox(8f, 8f) });
         game.Frames(1, Keys.Q);
         Assert.Equal(1, Count("[Solmedor] SONAR BASILDI"));
         Assert.Equal(1, Count("[Audio] play event:/game/general/assist_screenbottom at (360, 294.5)"));
-        // SampleEntity and SampleSolid: SampleTrigger is left out by its name, SampleActor has no hitbox.
-        Assert.Equal(1, Count("[Solmedor] SONAR TARGET SAYISI: 2"));
+        // SampleEntity, SampleSolid and the far one: SampleTrigger is left out by its name, SampleActor
+        // has no hitbox.
+        Assert.Equal(1, Count("[Solmedor] SONAR TARGET SAYISI: 3"));
 
         // The ring grows 260/60 pixels a frame; SampleEntity's centre is 60.05 pixels away.
         game.Frames(13);

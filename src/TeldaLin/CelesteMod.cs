@@ -400,11 +400,15 @@ namespace TeldaLin
                 if (!activated)
                 {
                     float dist = Vector2.Distance(target.Center, pulseRef.Position);
-                    // The ring radius keeps its last value after the pulse is removed, so targets
-                    // not yet reached are not activated by it afterwards.
+                    // Targets that the ring has not reached by the time it is removed never light
+                    // up, so their highlights go with it.
                     if (dist <= pulseRef.CurrentRadius)
                     {
                         activated = true;
+                    }
+                    else if (pulseRef.Scene == null)
+                    {
+                        RemoveSelf();
                     }
                 }
 
