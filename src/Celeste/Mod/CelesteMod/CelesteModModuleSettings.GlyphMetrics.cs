@@ -37,9 +37,9 @@ internal static class IDDisplayGlyphMetrics {
             return font.Measure(" ").X * scale.X * SpaceWidthScale;
         // These widths are fractions of the width of 一, used as the em width; for example U+2004
         // gets a third of it.
-        if (glyph == "\u2000" || glyph == "\u2001" || glyph == "\u2003" || glyph == "\u3000")
+        if (glyph == "\u2001" || glyph == "\u2003" || glyph == "\u3000")
             return font.Measure("一").X * scale.X;
-        if (glyph == "\u2002")
+        if (glyph == "\u2000" || glyph == "\u2002")
             return font.Measure("一").X * 0.5f * scale.X;
         if (glyph == "\u2004")
             return font.Measure("一").X / 3f * scale.X;
@@ -69,9 +69,9 @@ internal static class IDDisplayGlyphMetrics {
     /// narrowed glyphs stay centered.
     /// </summary>
     public static Vector2 GetPosition(PixelFontSize font, string glyph, Vector2 position, Vector2 scale) {
-        float glyphWidth = font.Measure(glyph).X * scale.X;
+        float glyphWidth = font.Measure(glyph).X * GetScale(scale, glyph).X;
         float budgetedWidth = Measure(font, glyph, scale);
-        return position + new Vector2((glyphWidth - budgetedWidth) * 0.5f, 0f);
+        return position + new Vector2((budgetedWidth - glyphWidth) * 0.5f, 0f);
     }
 
     private static float GetWidthScale(string glyph) => glyph switch {
