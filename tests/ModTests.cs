@@ -18,7 +18,7 @@ public class ModTests
     {
         Game game = new("DisplayName: Zed\nScale: 2\n");
 
-        Assert.Equal(new[] { typeof(CelesteModModule), typeof(GreenHairMod), typeof(TeldaLinule) }.OrderBy(t => t.Name),
+        Assert.Equal(new[] { typeof(CelesteModModule), typeof(GreenHairMod), typeof(TeldaLinModule) }.OrderBy(t => t.Name),
             Everest.Modules.Select(m => m.GetType()).OrderBy(t => t.Name));
         Assert.Equal("Zed", CelesteModModule.Settings.DisplayName);
         Assert.Equal(2f, CelesteModModule.Settings.Scale);

@@ -9,9 +9,9 @@ using Celeste.Mod.Entities;
 
 namespace TeldaLin
 {
-    public class TeldaLinule : EverestModule
+    public class TeldaLinModule : EverestModule
     {
-        public static TeldaLinule Instance;
+        public static TeldaLinModule Instance;
 
         private float senseCooldown = 0f;
 
@@ -63,7 +63,7 @@ namespace TeldaLin
         private KeyboardState previousKeyboard;
         private GamePadState previousPad;
 
-        public TeldaLinule()
+        public TeldaLinModule()
         {
             Instance = this;
         }
