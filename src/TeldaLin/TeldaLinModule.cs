@@ -317,9 +317,8 @@ namespace TeldaLin
 
             public SensePulseEffect(Vector2 position) : base(position)
             {
-                Position = position;
                 Depth = -1000000; // desenha acima de tudo
-                Tag |= (int)Tags.Global; // importante: persiste além de cleanup de entidades normais
+                Tag |= Tags.Global; // importante: persiste além de cleanup de entidades normais
             }
 
 
@@ -380,7 +379,7 @@ namespace TeldaLin
                 this.target = target;
                 this.pulseRef = pulse;
 
-                Tag |= (int)Tags.Global;
+                Tag |= Tags.Global;
                 Depth = -2000000; // ainda mais acima que o pulso
             }
 
