@@ -69,10 +69,10 @@ public sealed class IDDisplayTextOption : TextMenu.Item {
 
     public override void Render(Vector2 position, bool highlighted) {
         float alpha = this.Container.Alpha;
-        Color strokeColor = this.Disabled
+        Color textColor = this.Disabled
             ? Color.DarkSlateGray
             : (highlighted ? this.Container.HighlightColor : Color.White) * alpha;
-        Color viewColor = Color.Black * (alpha * alpha * alpha);
+        Color strokeColor = Color.Black * (alpha * alpha * alpha);
 
         string key = this.optionName + ": ";
         string[] nameLines = this.GetNameLines();
@@ -80,7 +80,7 @@ public sealed class IDDisplayTextOption : TextMenu.Item {
         // centered on the given position.
         float firstRowCenterY = position.Y - (nameLines.Length - 1) * ActiveFont.LineHeight / 2f;
         ActiveFont.DrawOutline(key, new Vector2(position.X, firstRowCenterY),
-            Vector2.UnitY / 2f, Vector2.One, strokeColor, 2f, viewColor);
+            Vector2.UnitY / 2f, Vector2.One, textColor, 2f, strokeColor);
 
         PixelFontSize? customFont = IDDisplayFont.EnsureLoaded()?.Get(64f);
         float keyWidth = ActiveFont.Measure(key).X;
@@ -88,7 +88,7 @@ public sealed class IDDisplayTextOption : TextMenu.Item {
             for (int i = 0; i < nameLines.Length; i++) {
                 ActiveFont.DrawOutline(nameLines[i],
                     new Vector2(position.X + keyWidth, firstRowCenterY + i * ActiveFont.LineHeight),
-                    Vector2.UnitY / 2f, Vector2.One, strokeColor, 2f, viewColor);
+                    Vector2.UnitY / 2f, Vector2.One, textColor, 2f, strokeColor);
             }
             return;
         }
@@ -102,7 +102,7 @@ public sealed class IDDisplayTextOption : TextMenu.Item {
                     customFont, glyph, glyphPosition, Vector2.One);
                 customFont.DrawOutline(glyph, drawPosition,
                     Vector2.UnitY / 2f, IDDisplayGlyphMetrics.GetScale(Vector2.One, glyph),
-                    strokeColor, 2f, viewColor);
+                    textColor, 2f, strokeColor);
                 // The pen advances by the width given in the layout, not the drawn width, so
                 // special spaces keep their assigned widths.
                 glyphPosition.X += IDDisplayGlyphMetrics.Measure(customFont, glyph, Vector2.One);
