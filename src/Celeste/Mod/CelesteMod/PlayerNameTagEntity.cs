@@ -10,8 +10,6 @@ public class PlayerNameTagEntity : Entity
 {
     private sealed class NameLine
     {
-        public NameLine() { }
-
         public float Width { get; set; }
         public List<string> Glyphs { get; } = new();
     }
@@ -231,9 +229,9 @@ public class PlayerNameTagEntity : Entity
                 var glyphColor = settings.UseGradient
                     ? GetGradientColor(settings.GradientColors, settings.GradientColorCount, gradientProgress, settings.DynamicColor ? gradientPhase : 0f, textColor)
                     : textColor;
-                var geometry = IDDisplayGlyphMetrics.GetPosition(font, glyph, new Vector2(cursor, firstLineY + lineIndex * glyphLineHeight), scale);
+                var glyphPosition = IDDisplayGlyphMetrics.GetPosition(font, glyph, new Vector2(cursor, firstLineY + lineIndex * glyphLineHeight), scale);
                 var glyphScale = IDDisplayGlyphMetrics.GetScale(scale, glyph);
-                DrawGlyph(font, glyph, geometry, glyphScale, settings, glyphColor, outlineColor);
+                DrawGlyph(font, glyph, glyphPosition, glyphScale, settings, glyphColor, outlineColor);
                 cursor += advance;
             }
         }
@@ -422,7 +420,7 @@ public class PlayerNameTagEntity : Entity
         {
             return fallback;
         }
-        if (!uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out uint argb))
+        if (!uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint packedColor))
         {
             return fallback;
         }
@@ -431,8 +429,8 @@ public class PlayerNameTagEntity : Entity
         // the high byte down, not ARGB.
         if (hex.Length == 6)
         {
-            return new Color((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+            return new Color((byte)(packedColor >> 16), (byte)(packedColor >> 8), (byte)packedColor);
         }
-        return new Color((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+        return new Color((byte)(packedColor >> 24), (byte)(packedColor >> 16), (byte)(packedColor >> 8), (byte)packedColor);
     }
 }
