@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using Monocle;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace Celeste.Mod.CelesteMod;
 
@@ -70,8 +71,7 @@ internal sealed class IDDisplayGifAnimation : IDisposable {
                 },
                 null
             );
-            Microsoft.Xna.Framework.Graphics.Texture2D texture =
-                new Microsoft.Xna.Framework.Graphics.Texture2D(Engine.Graphics.GraphicsDevice, width, height);
+            Texture2D texture = new Texture2D(Engine.Graphics.GraphicsDevice, width, height);
             // Once the texture is assigned to the VirtualTexture, disposing the VirtualTexture
             // releases it, so it must not be disposed twice here.
             bool keepTexture = false;
